@@ -145,8 +145,8 @@ internal static class AppUpdates
 		var staged = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".partial");
 		try
 		{
-			await using (var input = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false))
-			await using (var output = new FileStream(staged, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 65536, useAsync: true))
+			using (var input = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false))
+			using (var output = new FileStream(staged, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 65536, useAsync: true))
 			{
 				var buffer = new byte[65536];
 				var remaining = release.Bytes;

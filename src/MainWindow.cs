@@ -456,7 +456,7 @@ internal sealed class MainWindow : Form
         UpdateView();
     }
 
-    private HashSet<FileKind>? PickExcludedKinds(IReadOnlySet<FileKind> current, string title, string hint)
+    private HashSet<FileKind>? PickExcludedKinds(ISet<FileKind> current, string title, string hint)
     {
         // Unknown means "all types" in the type filter, so it is not offered as something to
         // exclude.

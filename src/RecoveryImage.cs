@@ -33,7 +33,7 @@ sealed class RecoveryImage : IDisposable {
 		source = new FileStream(PathOnDisk, FileMode.Open, FileAccess.Read, FileShare.Read);
 	}
 
-	public async Task<IReadOnlyList<DeletedFile>> ScanAsync(CancellationToken cancellation, IProgress<int>? found = null, IReadOnlySet<FileKind>? excluded = null) {
+	public async Task<IReadOnlyList<DeletedFile>> ScanAsync(CancellationToken cancellation, IProgress<int>? found = null, ISet<FileKind>? excluded = null) {
 		cancellation.ThrowIfCancellationRequested();
 		var sectors = new SortedSet<long>();
 		// An image that starts with NTFS is a single volume; otherwise the partition table gives the start sectors of its NTFS volumes.
@@ -60,7 +60,7 @@ sealed class RecoveryImage : IDisposable {
 	}
 
 	/// <summary>Scans every supported volume of a disk. A volume that cannot be listed is skipped and reported instead of aborting the whole disk.</summary>
-	internal static async Task<DriveScan> ScanVolumesAsync(IReadOnlyList<DriveVolume> volumes, IProgress<(string Name, int Processed, int Total)>? progress, CancellationToken cancellation, IProgress<int>? found = null, IReadOnlySet<FileKind>? excluded = null) {
+	internal static async Task<DriveScan> ScanVolumesAsync(IReadOnlyList<DriveVolume> volumes, IProgress<(string Name, int Processed, int Total)>? progress, CancellationToken cancellation, IProgress<int>? found = null, ISet<FileKind>? excluded = null) {
 		cancellation.ThrowIfCancellationRequested();
 		var results = new List<DeletedFile>();
 		var skipped = new List<string>();
@@ -95,7 +95,7 @@ sealed class RecoveryImage : IDisposable {
 		return new(results, scanned, skipped);
 	}
 
-	static async Task ListFilesAsync(string[] args, long sector, DriveVolume? volume, List<DeletedFile> results, CancellationToken cancellation, IProgress<int>? found, IReadOnlySet<FileKind>? excluded, int previousCount = 0) {
+	static async Task ListFilesAsync(string[] args, long sector, DriveVolume? volume, List<DeletedFile> results, CancellationToken cancellation, IProgress<int>? found, ISet<FileKind>? excluded, int previousCount = 0) {
 		var lastReport = System.Diagnostics.Stopwatch.GetTimestamp();
 		EnsureSuccess(await RunAsync("fls", ListingArguments(args), async output => {
 			string? line;
