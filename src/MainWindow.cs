@@ -1331,7 +1331,7 @@ internal sealed class MainWindow : Form
         var (_, done, total) = scanPosition ?? ("", 1, 1);
         // Gaps between segments scale with DPI: 5 px at 96 DPI and 7 px at 144 DPI, never below 2.
         // A single segment has no gap.
-        int gap = total == 1 ? 0 : Math.Max(2, scanTrack.DeviceDpi * 5 / 96);
+        int gap = total == 1 ? 0 : Math.Max(2, (int)e.Graphics.DpiX * 5 / 96);
         // Usable width is the client width minus all gaps. For example, 300 px with 3 drives at 96
         // DPI gives 300 - 2*5 = 290 px, split into segments of 96, 97 and 97 px by the integer
         // rounding below.
