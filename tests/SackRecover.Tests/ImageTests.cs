@@ -66,5 +66,16 @@ public class ImageTests : IDisposable
         Assert.Equal("second note\n", File.ReadAllText(Path.Combine(folder, "note (2).txt")));
     }
 
+    [Fact]
+    public async Task CancelledCopyLeavesNoFileBehind()
+    {
+        using var image = new RecoveryImage(Image("ntfs.img"));
+        var photo = (await image.ScanAsync(CancellationToken.None)).Single(file => file.Name == "photo.jpg");
+        using var cancellation = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => RecoveryBatch.RecoverAsync(
+            image, photo, Path.Combine(folder, "photo.jpg"), cancellation.Token, _ => cancellation.Cancel()));
+        Assert.Empty(Directory.GetFileSystemEntries(folder));
+    }
+
     public void Dispose() => Directory.Delete(folder, true);
 }
