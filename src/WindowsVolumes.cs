@@ -80,6 +80,8 @@ static class WindowsVolumes {
 		var buffer = new StringBuilder(32768);
 		if (GetFinalPathNameByHandleW(folder, buffer, buffer.Capacity, 0) == 0) throw new Win32Exception();
 		var path = buffer.ToString();
+		// A network folder, a mapped drive too, comes back as \\?\UNC\server\share and is never the source volume.
+		if (path.StartsWith(@"\\?\UNC\", StringComparison.Ordinal)) return Path.Combine(@"\\" + path[8..], fileName);
 		if (path.StartsWith(@"\\?\", StringComparison.Ordinal)) path = path[4..];
 		if (!GetVolumePathNameW(path, buffer, buffer.Capacity)) throw new Win32Exception();
 		// The source device \\.\C: is mounted at C:\.
