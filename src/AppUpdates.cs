@@ -53,7 +53,7 @@ internal static class AppUpdates
 		// Only three parts are kept so that a revision in the assembly version cannot make an
 		// equal release compare older; a release is also always three parts.
 		var current = new Version(version.Major, version.Minor, version.Build);
-		var document = await Http.GetByteArrayAsync(new Uri("https://updates.example/descargas/sackrecover/latest-win-x64.json"), token).ConfigureAwait(false);
+		var document = await Http.GetByteArrayAsync(new Uri(Channel + "latest-win-x64.json"), token).ConfigureAwait(false);
 		return Parse(document, key, current);
 	}
 

@@ -63,7 +63,7 @@ internal static class Language
         Current = choice;
         try
         {
-            Registry.SetValue(RegistryPath, "Language", choice.Id, Microsoft.Win32.RegistryValueKind.String);
+            Registry.SetValue(RegistryPath, "Language", choice.Id, RegistryValueKind.String);
             return true;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or SecurityException)

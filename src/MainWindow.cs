@@ -555,9 +555,8 @@ internal sealed class MainWindow : Form
         dialog.AcceptButton = accept;
         dialog.CancelButton = decline;
         dialog.ActiveControl = list;
-        var indices = dialog.ShowDialog(this) == DialogResult.OK
+        return dialog.ShowDialog(this) == DialogResult.OK
             ? list.CheckedIndices.Cast<int>().ToArray() : null;
-        return indices;
     }
 
     private async Task RefreshResultsAsync()
@@ -1089,7 +1088,7 @@ internal sealed class MainWindow : Form
         // selected index is restored so the active filter survives the change.
         int selectedType = Math.Max(0, typeFilter.SelectedIndex);
         typeFilter.Items.Clear();
-        typeFilter.Items.AddRange(Enum.GetValues<FileKind>().Select(kind => (object)Language.Tr($"Type{kind}")).ToArray());
+        typeFilter.Items.AddRange(Enum.GetValues<FileKind>().Select(kind => Language.Tr($"Type{kind}")).ToArray());
         typeFilter.SelectedIndex = selectedType;
         grid.AccessibleName = resultTitle.Text;
         recoveryActivity.AccessibleName = Language.Tr(AppText.RecoveringFiles);

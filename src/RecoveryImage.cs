@@ -172,7 +172,7 @@ sealed class RecoveryImage : IDisposable {
 				pending = exception;
 			}
 			// The stream is closed before a failure is rethrown, so the partial file can be removed.
-			if (output != null) await output.DisposeAsync().ConfigureAwait(false);
+			await output.DisposeAsync().ConfigureAwait(false);
 			// Rethrown with its original stack trace.
 			if (pending != null) ExceptionDispatchInfo.Capture(pending).Throw();
 			// Verified again, so the entry did not change while it was copied.
@@ -275,7 +275,8 @@ sealed class RecoveryImage : IDisposable {
 		if (fields.Length != 9) return null;
 		// Only deleted regular files match; a name with ':' is an alternate data stream and is
 		// skipped. Field 6 is the size.
-		var match = (volume?.Format ?? "ntfs") == "ntfs" ? DeletedNtfs.Match(fields[0]) : DeletedFat.Match(fields[0]); if (!match.Success || fields[1].Length == 0 || fields[1].Contains(':') || !long.TryParse(fields[6], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var size)) return null;
+		var match = (volume?.Format ?? "ntfs") == "ntfs" ? DeletedNtfs.Match(fields[0]) : DeletedFat.Match(fields[0]);
+		if (!match.Success || fields[1].Length == 0 || fields[1].Contains(':') || !long.TryParse(fields[6], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var size)) return null;
 		// Only drive entries keep their raw line, to be compared later.
 		return new(sector, match.Groups[1].Value, fields[1], size, volume, volume == null ? null : line);
 	}
@@ -320,8 +321,7 @@ sealed class RecoveryImage : IDisposable {
 			await consume(process.StandardOutput).ConfigureAwait(false);
 			await process.WaitForExitAsync(cancellation).ConfigureAwait(false);
 			cancellation.ThrowIfCancellationRequested();
-			var result = (process.ExitCode, (await errorTask.ConfigureAwait(false)).Trim());
-			return result;
+			return (process.ExitCode, (await errorTask.ConfigureAwait(false)).Trim());
 		} finally {
 			// Always kills and waits, so no tool outlives a failed or cancelled read.
 			Stop(process);
